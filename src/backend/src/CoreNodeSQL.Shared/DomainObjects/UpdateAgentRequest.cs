@@ -1,0 +1,6 @@
+namespace CoreNodeSQL.Shared;
+
+public sealed record UpdateAgentRequest(
+    UpdateAgentCommandType Command,
+    string? CorrelationId = null,
+    UpdateInstallInstruction? Install = null);
