@@ -72,3 +72,10 @@ public static class Protocol
 }
 
 public class ProtocolException(string message) : Exception(message);
+
+/// <summary>
+/// Kind of a framed message, sent as the header's one type byte.
+/// </summary>
+public enum MessageType : byte
+{
+}

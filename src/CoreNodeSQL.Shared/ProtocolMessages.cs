@@ -223,3 +223,15 @@ public class SqlParameter
         return p;
     }
 }
+
+/// <summary>
+/// Type of a SQL value, sent as one byte ahead of the value.
+/// </summary>
+public enum ColumnType : byte
+{
+    Null,
+    Integer,
+    Real,
+    Text,
+    Blob
+}

@@ -5,3 +5,10 @@ public sealed record UpdateArtifact(
     UpdatePackageKind Kind,
     string Url,
     string Sha256);
+
+/// <summary>
+/// Kind of package an update artifact holds.
+/// </summary>
+public enum UpdatePackageKind
+{
+}

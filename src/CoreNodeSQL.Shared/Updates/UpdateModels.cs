@@ -41,3 +41,17 @@ public sealed record UpdateAgentStatus(
     string? CurrentAction = null,
     string? TargetVersion = null,
     DateTimeOffset? LastUpdatedUtc = null);
+
+/// <summary>
+/// Whether the current edition is entitled to updates.
+/// </summary>
+public enum UpdateEligibilityState
+{
+}
+
+/// <summary>
+/// State the update agent reports.
+/// </summary>
+public enum UpdateAgentState
+{
+}
