@@ -11,13 +11,14 @@ public class BinaryBuildInfoTests
         var assembly = typeof(Protocol).Assembly;
 
         var buildDate = BinaryBuildInfo.GetBuildDateUtc(assembly);
+        var version = BinaryBuildInfo.GetRawVersion(assembly);
 
         Assert.NotNull(buildDate);
         Assert.InRange(buildDate.Value, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow);
         Assert.Equal(
-            $"{BinaryBuildInfo.GetRawVersion(assembly)} (built {buildDate.Value:yyyy-MM-dd HH:mm:ss} UTC)",
+            $"{version} (built {buildDate.Value:yyyy-MM-dd HH:mm:ss} UTC)",
             BinaryBuildInfo.GetDisplayVersion(assembly));
-        Assert.Matches(@"^\d+\.\d+\.\d+$", BinaryBuildInfo.GetRawVersion(assembly));
+        Assert.Matches(@"^\d+\.\d+\.\d+$", version);
     }
 
     [Theory]
