@@ -71,7 +71,11 @@ public class BinaryBuildInfoTests
         {
             var type = assembly.DefineDynamicModule("BuildInfoSample").DefineType(
                 "CoreNodeSqlGeneratedBuildInfo", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
-            foreach (var (field, value) in new[] { ("Version", generatedVersion), ("BuildDateUtc", generatedDate) })
+            foreach (var (field, value) in new[]
+                {
+                    (BinaryBuildInfo.VersionMetadataKey, generatedVersion),
+                    (BinaryBuildInfo.BuildDateUtcMetadataKey, generatedDate)
+                })
             {
                 if (value is not null)
                 {
